@@ -10,7 +10,7 @@ namespace Tests
     // in a directory of its own, as Civil 3D would load the subassembly.
     public class ProxyTests : IDisposable
     {
-        private const string Suffix = " CH_DE_Randstein_RN_L15_mit_Schalenstein_V2020 030a7a1a02584c31a9c5f7644d6eff9c 13.0.613.0";
+        private const string SubstitutedValues = " CH_DE_Randstein_RN_L15_mit_Schalenstein_V2020 030a7a1a02584c31a9c5f7644d6eff9c 13.0.613.0";
 
         private readonly string _hostDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
@@ -54,7 +54,7 @@ namespace Tests
             var run = RunHost("Draw GetLogicalNames GetInputParameters GetOutputParameters");
 
             Assert.Equal(0, run.ExitCode);
-            Assert.Equal(new[] { "Draw" + Suffix, "GetLogicalNames" + Suffix, "GetInputParameters" + Suffix, "GetOutputParameters" + Suffix },
+            Assert.Equal(new[] { "Draw" + SubstitutedValues, "GetLogicalNames" + SubstitutedValues, "GetInputParameters" + SubstitutedValues, "GetOutputParameters" + SubstitutedValues },
                 run.Output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
             Assert.True(File.Exists(ProxyDllPath));
         }
@@ -70,7 +70,7 @@ namespace Tests
 
             File.WriteAllText(TemplatePath, File.ReadAllText(TemplatePath).Replace("WriteCall(\"Draw\")", "WriteCall(\"Redraw\")"));
             File.SetLastWriteTimeUtc(TemplatePath, proxyDllWriteTime.AddMinutes(1));
-            Assert.Equal("Redraw" + Suffix + "\n", RunHost("Draw").Output);
+            Assert.Equal("Redraw" + SubstitutedValues + "\n", RunHost("Draw").Output);
         }
 
         [Fact]
