@@ -71,6 +71,10 @@ namespace Tests
             File.WriteAllText(TemplatePath, File.ReadAllText(TemplatePath).Replace("WriteCall(\"Draw\")", "WriteCall(\"Redraw\")"));
             File.SetLastWriteTimeUtc(TemplatePath, proxyDllWriteTime.AddMinutes(1));
             Assert.Equal("Redraw" + SubstitutedValues + "\n", RunHost("Draw").Output);
+
+            // Without a template the proxy DLL already there is used as it is.
+            File.Delete(TemplatePath);
+            Assert.Equal("Redraw" + SubstitutedValues + "\n", RunHost("Draw").Output);
         }
 
         [Fact]

@@ -49,8 +49,6 @@ namespace Subassembly
                     if (proxyDllLastWriteTime < templateFileLastWriteTime)
                         neetToCompile = true;
                 }
-                else
-                    return;
             }
             
             if (neetToCompile)
