@@ -58,10 +58,7 @@ namespace Subassembly
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "030a7a1a02584c31a9c5f7644d6eff9c");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "13.0.613.0");
                 
-                string referringDll1 = "System.Windows.Forms.dll";
-                string referringDll2 = "Microsoft.CSharp.dll";
-                string referringDll3 = "System.dll";
-                string[] referringDlls = { referringDll1, referringDll2, referringDll3 };
+                string[] referringDlls = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
             
                 if (File.Exists(proxyDllPath))
                     File.Delete(proxyDllPath);
